@@ -84,7 +84,7 @@ namespace TELLEVAN.DataBase
         {
             xmlDoc = new XmlDocument();
 
-            string[] xmlpaths = Directory.GetFiles(tempXmlFilePath);
+            string[] xmlpaths = File.Exists(tempXmlFilePath) ? new string[] { tempXmlFilePath } : Directory.GetFiles(tempXmlFilePath);
 
             foreach (string path in xmlpaths)
             {

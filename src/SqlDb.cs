@@ -850,9 +850,6 @@ namespace TELLEVAN.DataBase
                 for (i = 0; i < j && i < c; i++)
                 {
                     object var = parameters[i];
-                    // Parameters are added to the caller's command; reusing the same command for a
-                    // second procedure call keeps the earlier parameters and the RetVal entry, and
-                    // adding RetVal again fails.
                     cmd.Parameters.AddWithValue(dt.Rows[i]["name"].ToString(), var);
                 }
             }
@@ -869,6 +866,12 @@ namespace TELLEVAN.DataBase
                 {
                     throw Ex;
                 }
+            }
+            finally
+            {
+                // The caller's command is left fit for its next statement or procedure call.
+                cmd.CommandType = CommandType.Text;
+                cmd.Parameters.Clear();
             }
             return ret;
         }
@@ -930,6 +933,11 @@ namespace TELLEVAN.DataBase
                 {
                     throw Ex;
                 }
+            }
+            finally
+            {
+                cmd.CommandType = CommandType.Text;
+                cmd.Parameters.Clear();
             }
             return ds;
         }
@@ -1010,8 +1018,7 @@ namespace TELLEVAN.DataBase
         public override int WriteToDbLog(decimal sysUsercode, string cIP, int sysFunCode, string cDescription, int iLogType)
         {
             int iNewLogID = -1;//执行出错时返回-1
-            // iLogType is passed in the signature but the statement always writes log type 1.
-            string Sql = "exec spWriteToLog @sysUsercode=@sysUsercode,@cIP=@cIP,@sysFunCode=@sysFunCode,@cDescription=@cDescription,@iLogType=1";
+            string Sql = "exec spWriteToLog @sysUsercode=@sysUsercode,@cIP=@cIP,@sysFunCode=@sysFunCode,@cDescription=@cDescription,@iLogType=@iLogType";
             string description = cDescription.Replace("'", " '");
             conn = new SqlConnection(this.connectionString);
             SqlCommand comm = new SqlCommand(Sql, conn);
@@ -1019,6 +1026,7 @@ namespace TELLEVAN.DataBase
             comm.Parameters.AddWithValue("@cIP", cIP ?? "");
             comm.Parameters.AddWithValue("@sysFunCode", sysFunCode);
             comm.Parameters.AddWithValue("@cDescription", description);
+            comm.Parameters.AddWithValue("@iLogType", iLogType);
             // Uses its own fixed timeout of 600 seconds instead of the Timeout setting.
             comm.CommandTimeout = 600;
             // Error display and logging are switched off while the log entry is written, so a
