@@ -103,7 +103,7 @@ namespace SqlServerStandIn
                 this.engine.FmtOnly = this.engine.BrowseMode = false;
                 if ((status & 0x08) != 0 && this.transaction != 0)
                 {
-                    this.RunRequest(() => this.engine.Transaction("rollback"), false);
+                    this.RunRequest(() => this.engine.Transaction("rollback"), false, false);
                     this.transaction = 0;
                 }
             }
@@ -177,9 +177,11 @@ namespace SqlServerStandIn
         private void TransactionRequest(int request)
         {
             byte[] descriptor = BitConverter.GetBytes(this.transaction);
+            bool ok = true;
             if (request == 5)
             {
-                if (this.RunRequest(() => this.engine.Transaction("begin"), false, false))
+                ok = this.RunRequest(() => this.engine.Transaction("begin"), false, false);
+                if (ok)
                 {
                     this.transaction = DateTime.UtcNow.Ticks;
                     this.EnvChange(8, BitConverter.GetBytes(this.transaction), new byte[0]);
@@ -188,12 +190,13 @@ namespace SqlServerStandIn
             else if (request == 7 || request == 8)
             {
                 this.transaction = 0;
-                if (this.RunRequest(() => this.engine.Transaction(request == 7 ? "commit" : "rollback"), false, false))
+                ok = this.RunRequest(() => this.engine.Transaction(request == 7 ? "commit" : "rollback"), false, false);
+                if (ok)
                 {
                     this.EnvChange(request == 7 ? 9 : 10, new byte[0], descriptor);
                 }
             }
-            this.WriteDone(0xFD, 0, 0, 0);
+            this.WriteDone(0xFD, ok ? 0 : 0x02, 0, 0);
         }
 
         /// <summary>
@@ -242,8 +245,8 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// Runs a request in the engine and writes what it gave, an error included; the last token
-        /// is a final DONE, or DONEPROC for an RPC, unless more follow.
+        /// Runs a request in the engine and writes what it gave, an error included; when final,
+        /// a last DONE, or DONEPROC for an RPC, ends the response.
         /// </summary>
         private bool RunRequest(Func<int?> run, bool rpc, bool final = true)
         {
@@ -272,7 +275,7 @@ namespace SqlServerStandIn
                 this.w.Write((byte)0x79);
                 this.w.Write(status ?? 0);
             }
-            if (final || error != null)
+            if (final)
             {
                 this.WriteDone(rpc ? 0xFE : 0xFD, error != null ? 0x02 : 0, 0, 0);
             }
@@ -384,10 +387,6 @@ namespace SqlServerStandIn
             {
                 kind = values.Count > 0 && values.All(v => Fits('i', v)) ? 'i' : values.Count > 0 && values.All(v => Fits('l', v)) ? 'l'
                     : values.Count > 0 && values.All(v => Fits('f', v)) ? 'f' : values.Count > 0 && values.All(v => v is byte[]) ? 'b' : 's';
-            }
-            else if (kind == 'i' && !values.All(v => Fits('i', v)))
-            {
-                kind = 'l';
             }
             return kind;
         }
