@@ -146,7 +146,7 @@ namespace TELLEVAN.DataBase
             m_ht_ConnStrings.Add("SqlDb", "Persist Security Info=False;Integrated Security=False;Data Source=<server>;Initial Catalog=<database>;User ID=<username>;Password=<password>;Connect Timeout=<timeout>;");
             m_ht_ConnStrings.Add("OraDb", "Persist Security Info=False;Data Source=<server>;User ID=<username>;Password=<password>;Unicode=True");
             // Right after construction the connection string still holds the raw placeholders,
-            // which is not empty, so hasInitialCon passes it.
+            // which hasInitialCon does not pass until a property has been set.
             connectionString = m_ht_ConnStrings[this.GetType().Name].ToString();
         }
 
@@ -158,7 +158,7 @@ namespace TELLEVAN.DataBase
         protected bool hasInitialCon()
         {
             // Returns false quietly only when IsShowErr is off; otherwise an empty string throws.
-            if (connectionString != null && connectionString.Trim().Length > 0)
+            if (connectionString != null && connectionString.Trim().Length > 0 && connectionString != m_ht_ConnStrings[this.GetType().Name].ToString())
             {
                 return true;
             }

@@ -37,7 +37,13 @@ namespace TELLEVAN.DataBase
         public XmlDocument Document
         {
             get { return xmlDoc; }
-            set { xmlDoc = value; }
+            set
+            {
+                xmlDoc = value;
+                this.xmlDoc.NodeChanged += new XmlNodeChangedEventHandler(this.nodeUpdateEvent);
+                this.xmlDoc.NodeInserted += new XmlNodeChangedEventHandler(this.nodeInsertEvent);
+                this.xmlDoc.NodeRemoved += new XmlNodeChangedEventHandler(this.nodeDeleteEvent);
+            }
         }
 
         private XmlDocument xmlDoc = new XmlDocument();
@@ -107,15 +113,15 @@ namespace TELLEVAN.DataBase
                         {
                             XmlDocument tmpxmlDoc = GetXmlDocumentFromFile(path);
 
-                            if (tmpxmlDoc.ChildNodes.Count > 1)
+                            if (tmpxmlDoc.DocumentElement != null)
                             {
-                                XmlNodeList tmpXmlNodeList = tmpxmlDoc.ChildNodes[1].ChildNodes;
+                                XmlNodeList tmpXmlNodeList = tmpxmlDoc.DocumentElement.ChildNodes;
                                 foreach (XmlNode tmpxmln in tmpXmlNodeList)
                                 {
                                     XmlNode imported = xmlDoc.ImportNode(tmpxmln, true);
-                                    if (xmlDoc.ChildNodes.Count > 1)
+                                    if (xmlDoc.DocumentElement != null)
                                     {
-                                        xmlDoc.ChildNodes[1].AppendChild(imported);
+                                        xmlDoc.DocumentElement.AppendChild(imported);
                                     }
                                     else
                                     {

@@ -221,6 +221,7 @@ namespace TELLEVAN.DataBase
                 // Only rows whose RowState is Added, Modified or Deleted are written; after a
                 // successful update the table's changes are accepted.
                 adapter.Update(dt);
+                conn.Close();
             }
             catch (System.Data.SqlClient.SqlException Ex)
             {
@@ -258,8 +259,8 @@ namespace TELLEVAN.DataBase
                     mycommand.Connection.Open();
                 }
                 // The connection stays open while the reader is in use; the caller owns the reader
-                // and must close it, which also ends use of this connection.
-                dr = mycommand.ExecuteReader();
+                // and must close it, which also closes this connection.
+                dr = mycommand.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (System.Data.SqlClient.SqlException Ex)
             {
@@ -1019,7 +1020,7 @@ namespace TELLEVAN.DataBase
         {
             int iNewLogID = -1;//执行出错时返回-1
             string Sql = "exec spWriteToLog @sysUsercode=@sysUsercode,@cIP=@cIP,@sysFunCode=@sysFunCode,@cDescription=@cDescription,@iLogType=@iLogType";
-            string description = cDescription.Replace("'", " '");
+            string description = cDescription;
             conn = new SqlConnection(this.connectionString);
             SqlCommand comm = new SqlCommand(Sql, conn);
             comm.Parameters.AddWithValue("@sysUsercode", sysUsercode);

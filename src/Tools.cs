@@ -160,12 +160,20 @@ namespace TELLEVAN.DataBase
 			}
 		}
 		/// <summary>
-		/// These buffers are static and shared by every caller and thread; two statements built at
-		/// once interleave their columns.
+		/// These buffers are static and kept per thread, so statements built at once on two threads
+		/// keep their own columns.
 		/// </summary>
+		[ThreadStatic]
 		private static string composeStr="";
+		[ThreadStatic]
 		private static string composeStrA="";		
+		[ThreadStatic]
 		private static string composeStrB="";			
+		/// <summary>
+		/// Joins the entries of the column and value buffers; a control character, which typed text
+		/// does not hold.
+		/// </summary>
+		private const char composeSep='\u0001';
 
 		public static void InitcomposeStr()
 		{
@@ -177,7 +185,7 @@ namespace TELLEVAN.DataBase
 		{
 			if (composeStrA!="")
 			{
-				composeStrA=composeStrA+"~"+value1;
+				composeStrA=composeStrA+composeSep+value1;
 			}
 			else
 			{
@@ -186,7 +194,7 @@ namespace TELLEVAN.DataBase
 			if (composeStrB!="")
 			{
 				// Later values get a trailing space, which is harmless inside the generated SQL.
-				composeStrB=composeStrB+"~"+"'"+QuoteEscape(value2)+"'"+" ";
+				composeStrB=composeStrB+composeSep+"'"+QuoteEscape(value2)+"'"+" ";
 			}
 			else
 			{
@@ -199,7 +207,7 @@ namespace TELLEVAN.DataBase
 		{
 			if (composeStrA!="")
 			{
-				composeStrA=composeStrA+"~"+value1;
+				composeStrA=composeStrA+composeSep+value1;
 			}
 			else
 			{
@@ -207,7 +215,7 @@ namespace TELLEVAN.DataBase
 			}
 			if (composeStrB!="")
 			{
-				composeStrB=composeStrB+"~"+"N'"+QuoteEscape(value2)+"'"+" ";
+				composeStrB=composeStrB+composeSep+"N'"+QuoteEscape(value2)+"'"+" ";
 			}
 			else
 			{
@@ -219,7 +227,7 @@ namespace TELLEVAN.DataBase
 		{
 			if (composeStrA!="")
 			{
-				composeStrA=composeStrA+"~"+value1;
+				composeStrA=composeStrA+composeSep+value1;
 			}
 			else
 			{
@@ -227,13 +235,13 @@ namespace TELLEVAN.DataBase
 			}
 			if (composeStrB!="")
 			{
-				// The double is formatted with the current culture, so a comma decimal separator
-				// would break the value list.
-				composeStrB=composeStrB+"~"+ value2  + " ";
+				// The double is formatted without the current culture, so the decimal separator is
+				// always a point.
+				composeStrB=composeStrB+composeSep+ value2.ToString(System.Globalization.CultureInfo.InvariantCulture)  + " ";
 			}
 			else
 			{
-				composeStrB=""+ value2 ;
+				composeStrB=""+ value2.ToString(System.Globalization.CultureInfo.InvariantCulture) ;
 			}
 		}
 		/// <summary>
@@ -255,7 +263,7 @@ namespace TELLEVAN.DataBase
 
 			if (composeStrA!="")
 			{
-				composeStrA=composeStrA+"~"+value1;
+				composeStrA=composeStrA+composeSep+value1;
 			}
 			else
 			{
@@ -263,7 +271,7 @@ namespace TELLEVAN.DataBase
 			}
 			if (composeStrB!="")
 			{
-				composeStrB=composeStrB+"~"+value2+" ";
+				composeStrB=composeStrB+composeSep+value2+" ";
 			}
 			else
 			{
@@ -272,7 +280,7 @@ namespace TELLEVAN.DataBase
 		}
 		public static string ComposetoStr(string lb,string tablesName,string tj)
 		{
-			// Builds the statement from whatever the Set*Value calls have put in the shared static
+			// Builds the statement from whatever the Set*Value calls have put in this thread's static
 			// buffers since the last InitcomposeStr; the buffers are not cleared here, so a second
 			// statement without InitcomposeStr carries the first one's columns.
 			string[] arr,arr1=null;
@@ -281,11 +289,10 @@ namespace TELLEVAN.DataBase
 			string str_value="";
 
 			string vchvalue=composeStrA;
-			// Columns and values live in two parallel '~'-joined buffers, so index i of each must
-			// name the same column; a value containing '~' splits in two and shifts every later
-			// pairing.
-			arr = vchvalue.Split('~');//A
-			arr1 = composeStrB.Split('~');//B
+			// Columns and values live in two parallel buffers joined by composeSep, so index i of
+			// each names the same column.
+			arr = vchvalue.Split(composeSep);//A
+			arr1 = composeStrB.Split(composeSep);//B
 			int i;
 			// Any lb other than insert or update returns the previous composeStr unchanged.
 			if (lb.ToLower()=="insert")

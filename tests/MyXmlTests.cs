@@ -39,6 +39,18 @@ namespace TELLEVAN.DataBase.Tests
             Assert.Equal("", xml.GetXmlNodeAttributeValue("//Setting", "missing"));
         }
 
+        [Fact]
+        public void AFolderOfFilesWithoutDeclarationsReadsEveryFile()
+        {
+            string bare = Path.Combine(this.folder, "bare");
+            Directory.CreateDirectory(bare);
+            File.WriteAllText(Path.Combine(bare, "a.xml"), "<Root><Page name=\"A\"><Sql name=\"List\">select 1</Sql></Page></Root>");
+            File.WriteAllText(Path.Combine(bare, "b.xml"), "<Root><Page name=\"B\"><Sql name=\"List\">select 2</Sql></Page></Root>");
+            MyXml xml = new MyXml(bare, MyXml.enumXmlPathType.AbsolutePath);
+            Assert.Equal("select 1", xml.GetSQL("A", "List"));
+            Assert.Equal("select 2", xml.GetSQL("B", "List"));
+        }
+
         private string OnDisk(string file)
         {
             XmlDocument doc = new XmlDocument();

@@ -93,6 +93,7 @@ namespace TELLEVAN.DataBase.Tests
             DataTable table = db.GetDataTable("select * from p_save order by id");
             Change(table);
             db.updateDataset(table, "select * from p_save");
+            Assert.Equal(ConnectionState.Closed, SqlServerFixture.LastConnectionState(db));
             Assert.Equal("changed,added", db.GetOneResult("select group_concat(name) from p_save"));
         }
 
@@ -124,7 +125,7 @@ namespace TELLEVAN.DataBase.Tests
             Assert.Equal("10.1.2.3", row.Rows[0]["cIP"]);
             Assert.Equal("12", row.Rows[0]["sysUsercode"].ToString());
             Assert.Equal(5, row.Rows[0]["sysFunCode"]);
-            Assert.Equal("it 's done", row.Rows[0]["cDescription"]);
+            Assert.Equal("it's done", row.Rows[0]["cDescription"]);
             Assert.Equal(3, row.Rows[0]["iLogType"]);
 
             DataBase empty = this.server.Db("nolog");

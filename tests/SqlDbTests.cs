@@ -64,6 +64,7 @@ namespace TELLEVAN.DataBase.Tests
                 Assert.True(reader.Read());
                 Assert.Equal("ink", reader.GetString(0));
             }
+            Assert.Equal(ConnectionState.Closed, SqlServerFixture.LastConnectionState(db));
         }
 
         [Fact]

@@ -1,8 +1,11 @@
 using System;
+using System.Data;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -43,6 +46,14 @@ namespace TELLEVAN.DataBase.Tests
             db.Password = "secret";
             db.Timeout = 10;
             return db;
+        }
+
+        /// <summary>
+        /// The state of the connection that the SqlDb's last call made.
+        /// </summary>
+        public static ConnectionState LastConnectionState(DataBase db)
+        {
+            return ((SqlConnection)typeof(SqlDb).GetField("conn", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(db)).State;
         }
 
         public void Dispose()

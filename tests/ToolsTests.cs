@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace TELLEVAN.DataBase.Tests
@@ -45,6 +46,29 @@ namespace TELLEVAN.DataBase.Tests
             Tools.SetValue("active", "false");
             Assert.Equal("update staff set age=31,active=0 ", Tools.ComposetoStr("update", "staff", ""));
             Assert.Equal("update staff set age=31,active=0  where id=1", Tools.ComposetoStr("update", "staff", "id=1"));
+
+            Tools.InitcomposeStr();
+            Tools.SetTxtValue("note", "a~b");
+            Tools.SetNumValue("age", 32);
+            Assert.Equal("update staff set note='a~b',age=32 ", Tools.ComposetoStr("update", "staff", ""));
+        }
+
+        [Fact]
+        public void ComposetoStrKeepsEachThreadsStatement()
+        {
+            string other = null;
+            Tools.InitcomposeStr();
+            Tools.SetNumValue("a", 1);
+            Thread thread = new Thread(() =>
+            {
+                Tools.InitcomposeStr();
+                Tools.SetNumValue("b", 2);
+                other = Tools.ComposetoStr("insert", "t", "");
+            });
+            thread.Start();
+            thread.Join();
+            Assert.Equal("insert into t ( a) values( 1) ", Tools.ComposetoStr("insert", "t", ""));
+            Assert.Equal("insert into t ( b) values( 2) ", other);
         }
 
         [Fact]
