@@ -138,9 +138,7 @@ namespace TELLEVAN.DataBase
                 }
             }
 
-            this.xmlDoc.NodeChanged += new XmlNodeChangedEventHandler(this.nodeUpdateEvent);
-            this.xmlDoc.NodeInserted += new XmlNodeChangedEventHandler(this.nodeInsertEvent);
-            this.xmlDoc.NodeRemoved += new XmlNodeChangedEventHandler(this.nodeDeleteEvent);
+            this.Document = xmlDoc;
             return xmlDoc;
         }
 

@@ -1020,13 +1020,12 @@ namespace TELLEVAN.DataBase
         {
             int iNewLogID = -1;//执行出错时返回-1
             string Sql = "exec spWriteToLog @sysUsercode=@sysUsercode,@cIP=@cIP,@sysFunCode=@sysFunCode,@cDescription=@cDescription,@iLogType=@iLogType";
-            string description = cDescription;
             conn = new SqlConnection(this.connectionString);
             SqlCommand comm = new SqlCommand(Sql, conn);
             comm.Parameters.AddWithValue("@sysUsercode", sysUsercode);
             comm.Parameters.AddWithValue("@cIP", cIP ?? "");
             comm.Parameters.AddWithValue("@sysFunCode", sysFunCode);
-            comm.Parameters.AddWithValue("@cDescription", description);
+            comm.Parameters.AddWithValue("@cDescription", cDescription);
             comm.Parameters.AddWithValue("@iLogType", iLogType);
             // Uses its own fixed timeout of 600 seconds instead of the Timeout setting.
             comm.CommandTimeout = 600;
