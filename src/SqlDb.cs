@@ -202,11 +202,6 @@ namespace TELLEVAN.DataBase
             // command set below; strSql must select from a single table with a primary key for
             // Update to succeed.
             System.Data.SqlClient.SqlCommandBuilder builder = new System.Data.SqlClient.SqlCommandBuilder(adapter);
-            System.Data.SqlClient.SqlDataReader dr = null;
-            if (dr != null && !dr.IsClosed)
-            {
-                dr.Close();
-            }
             conn = new SqlConnection(this.connectionString);
             System.Data.SqlClient.SqlCommand mycommand = conn.CreateCommand();
             mycommand.CommandTimeout = this.Timeout;
@@ -244,10 +239,6 @@ namespace TELLEVAN.DataBase
         public override System.Data.SqlClient.SqlDataReader GetDataReader(string sql)
         {
             System.Data.SqlClient.SqlDataReader dr = null;
-            if (dr != null && !dr.IsClosed)
-            {
-                dr.Close();
-            }
             conn = new SqlConnection(this.connectionString);
             System.Data.SqlClient.SqlCommand mycommand = conn.CreateCommand();
             mycommand.CommandTimeout = this.Timeout;
@@ -311,8 +302,7 @@ namespace TELLEVAN.DataBase
                     // declared and three arguments, the third argument is dropped.
                     for (i = 0; i < j && i < c; i++)
                     {
-                        object var = parameters[i];
-                        myCommand.Parameters.AddWithValue(dt.Rows[i]["name"].ToString(), var);
+                        myCommand.Parameters.AddWithValue(dt.Rows[i]["name"].ToString(), parameters[i]);
                     }
                 }
                 // The return value of a stored procedure is read through a ReturnValue parameter;
@@ -389,8 +379,7 @@ namespace TELLEVAN.DataBase
                     // strings, so SQL Server converts them to the declared parameter types.
                     for (i = 0; i < j && i < c; i++)
                     {
-                        object var = parameters[i];
-                        myCommand.Parameters.AddWithValue(dt.Rows[i]["name"].ToString(), var);
+                        myCommand.Parameters.AddWithValue(dt.Rows[i]["name"].ToString(), parameters[i]);
                     }
                 }
                 System.Data.SqlClient.SqlParameter outParam = myCommand.Parameters.Add("RetVal", SqlDbType.VarChar);
@@ -850,8 +839,7 @@ namespace TELLEVAN.DataBase
                 int c = dt.Rows.Count;
                 for (i = 0; i < j && i < c; i++)
                 {
-                    object var = parameters[i];
-                    cmd.Parameters.AddWithValue(dt.Rows[i]["name"].ToString(), var);
+                    cmd.Parameters.AddWithValue(dt.Rows[i]["name"].ToString(), parameters[i]);
                 }
             }
             System.Data.SqlClient.SqlParameter outParam = cmd.Parameters.Add("RetVal", SqlDbType.VarChar);
@@ -917,8 +905,7 @@ namespace TELLEVAN.DataBase
                 int c = dt.Rows.Count;
                 for (i = 0; i < j && i < c; i++)
                 {
-                    object var = parameters[i];
-                    cmd.Parameters.AddWithValue(dt.Rows[i]["name"].ToString(), var);
+                    cmd.Parameters.AddWithValue(dt.Rows[i]["name"].ToString(), parameters[i]);
                 }
             }
             System.Data.SqlClient.SqlParameter outParam = cmd.Parameters.Add("RetVal", SqlDbType.VarChar);
@@ -953,11 +940,6 @@ namespace TELLEVAN.DataBase
         {
             System.Data.SqlClient.SqlDataAdapter adapter = new System.Data.SqlClient.SqlDataAdapter();
             System.Data.SqlClient.SqlCommandBuilder builder = new System.Data.SqlClient.SqlCommandBuilder(adapter);
-            System.Data.SqlClient.SqlDataReader dr = null;
-            if (dr != null && !dr.IsClosed)
-            {
-                dr.Close();
-            }
             cmd.CommandText = strSql;
             try
             {
@@ -984,10 +966,6 @@ namespace TELLEVAN.DataBase
         public override System.Data.SqlClient.SqlDataReader GetDataReader(SqlCommand cmd, string sql)
         {
             System.Data.SqlClient.SqlDataReader dr = null;
-            if (dr != null && !dr.IsClosed)
-            {
-                dr.Close();
-            }
            
             cmd.CommandText = sql;
             try
