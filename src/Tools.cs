@@ -166,9 +166,9 @@ namespace TELLEVAN.DataBase
 		[ThreadStatic]
 		private static string composeStr="";
 		[ThreadStatic]
-		private static string composeStrA="";		
+		private static string composeColumns="";		
 		[ThreadStatic]
-		private static string composeStrB="";			
+		private static string composeValues="";			
 		/// <summary>
 		/// Joins the entries of the column and value buffers; a control character, which typed text
 		/// does not hold.
@@ -178,70 +178,70 @@ namespace TELLEVAN.DataBase
 		public static void InitcomposeStr()
 		{
 			composeStr="";
-			composeStrA="";
-			composeStrB="";
+			composeColumns="";
+			composeValues="";
 		}
 		public static void SetTxtValue(string value1,string value2)
 		{
-			if (composeStrA!="")
+			if (composeColumns!="")
 			{
-				composeStrA=composeStrA+composeSep+value1;
+				composeColumns=composeColumns+composeSep+value1;
 			}
 			else
 			{
-				composeStrA=value1;
+				composeColumns=value1;
 			}
-			if (composeStrB!="")
+			if (composeValues!="")
 			{
 				// Later values get a trailing space, which is harmless inside the generated SQL.
-				composeStrB=composeStrB+composeSep+"'"+QuoteEscape(value2)+"'"+" ";
+				composeValues=composeValues+composeSep+"'"+QuoteEscape(value2)+"'"+" ";
 			}
 			else
 			{
-				composeStrB="'"+QuoteEscape(value2)+"'";
+				composeValues="'"+QuoteEscape(value2)+"'";
 			}
 
 				
 		}
 		public static void SetTxtValueN(string value1,string value2)
 		{
-			if (composeStrA!="")
+			if (composeColumns!="")
 			{
-				composeStrA=composeStrA+composeSep+value1;
+				composeColumns=composeColumns+composeSep+value1;
 			}
 			else
 			{
-				composeStrA=value1;
+				composeColumns=value1;
 			}
-			if (composeStrB!="")
+			if (composeValues!="")
 			{
-				composeStrB=composeStrB+composeSep+"N'"+QuoteEscape(value2)+"'"+" ";
+				composeValues=composeValues+composeSep+"N'"+QuoteEscape(value2)+"'"+" ";
 			}
 			else
 			{
-				composeStrB="N'"+QuoteEscape(value2)+"'";
+				composeValues="N'"+QuoteEscape(value2)+"'";
 			}
 
 		}
 		public static void SetNumValue(string value1,double value2)
 		{
-			if (composeStrA!="")
+			if (composeColumns!="")
 			{
-				composeStrA=composeStrA+composeSep+value1;
+				composeColumns=composeColumns+composeSep+value1;
 			}
 			else
 			{
-				composeStrA=value1;
+				composeColumns=value1;
 			}
-			if (composeStrB!="")
+			if (composeValues!="")
 			{
 				// The double is formatted without the current culture, so the decimal separator is
 				// always a point.
-				composeStrB=composeStrB+composeSep+ value2.ToString(System.Globalization.CultureInfo.InvariantCulture)  + " ";
+				composeValues=composeValues+composeSep+ value2.ToString(System.Globalization.CultureInfo.InvariantCulture)  + " ";
 			}
 			else
 			{
-				composeStrB=""+ value2.ToString(System.Globalization.CultureInfo.InvariantCulture) ;
+				composeValues=value2.ToString(System.Globalization.CultureInfo.InvariantCulture) ;
 			}
 		}
 		/// <summary>
@@ -261,21 +261,21 @@ namespace TELLEVAN.DataBase
 			}
 
 
-			if (composeStrA!="")
+			if (composeColumns!="")
 			{
-				composeStrA=composeStrA+composeSep+value1;
+				composeColumns=composeColumns+composeSep+value1;
 			}
 			else
 			{
-				composeStrA=value1;
+				composeColumns=value1;
 			}
-			if (composeStrB!="")
+			if (composeValues!="")
 			{
-				composeStrB=composeStrB+composeSep+value2+" ";
+				composeValues=composeValues+composeSep+value2+" ";
 			}
 			else
 			{
-				composeStrB=value2;
+				composeValues=value2;
 			}
 		}
 		public static string ComposetoStr(string lb,string tablesName,string tj)
@@ -283,54 +283,53 @@ namespace TELLEVAN.DataBase
 			// Builds the statement from whatever the Set*Value calls have put in this thread's static
 			// buffers since the last InitcomposeStr; the buffers are not cleared here, so a second
 			// statement without InitcomposeStr carries the first one's columns.
-			string[] arr,arr1=null;
+			string[] columns,values=null;
 			string str_update="";
-			string str_end="";
+			string str_columns="";
 			string str_value="";
 
-			string vchvalue=composeStrA;
 			// Columns and values live in two parallel buffers joined by composeSep, so index i of
 			// each names the same column.
-			arr = vchvalue.Split(composeSep);//A
-			arr1 = composeStrB.Split(composeSep);//B
+			columns = composeColumns.Split(composeSep);
+			values = composeValues.Split(composeSep);
 			int i;
 			// Any lb other than insert or update returns the previous composeStr unchanged.
 			if (lb.ToLower()=="insert")
 			{
-				for (i=0;i<=arr.Length-1;i++)
+				for (i=0;i<=columns.Length-1;i++)
 				{
-					if (str_end=="")
+					if (str_columns=="")
 					{
-						str_end=arr[i];
+						str_columns=columns[i];
 					}
 					else
 					{
-						str_end=str_end+"," + arr[i];
+						str_columns=str_columns+"," + columns[i];
 					}
 					
 					if (str_value=="")
 					{
-						str_value=arr1[i];
+						str_value=values[i];
 					}
 					else
 					{
-						str_value=str_value+"," + arr1[i];
+						str_value=str_value+"," + values[i];
 					}
 				}
-				composeStr="insert into " + tablesName + " ( " + str_end + ") values( " + str_value + ") ";
+				composeStr="insert into " + tablesName + " ( " + str_columns + ") values( " + str_value + ") ";
 
 			}
 			else if (lb.ToLower()=="update")
 			{
-				for (i=0;i<=arr.Length-1;i++)
+				for (i=0;i<=columns.Length-1;i++)
 				{
 					if (str_update=="")
 					{
-						str_update=arr[i] + "=" + arr1[i];
+						str_update=columns[i] + "=" + values[i];
 					}
 					else
 					{
-						str_update=str_update+ "," + arr[i] + "=" + arr1[i];
+						str_update=str_update+ "," + columns[i] + "=" + values[i];
 					}
 				}
 				
@@ -454,7 +453,6 @@ namespace TELLEVAN.DataBase
 		}
 		public static string GetDiskVolumeSerialNumber()
 		{
-			ManagementClass mc =new ManagementClass("Win32_NetworkAdapterConfiguration"); 
 			// Reads the volume serial of drive C only.
 			ManagementObject disk = new ManagementObject("win32_logicaldisk.deviceid=\"c:\""); 
 			disk.Get(); 
