@@ -124,14 +124,14 @@ namespace TELLEVAN.DataBase
             {
                 // The setting defaults to showing errors when it is missing, blank or unreadable;
                 // only the text TRUE in any case keeps it on, and anything else turns it off.
-                string g_isshowerr = System.Configuration.ConfigurationSettings.AppSettings["IsShowDBErr"];
-                if (g_isshowerr == null || g_isshowerr.Trim().Length == 0)
+                string showDBErrSetting = System.Configuration.ConfigurationSettings.AppSettings["IsShowDBErr"];
+                if (showDBErrSetting == null || showDBErrSetting.Trim().Length == 0)
                 {
                     isshowerr = true;
                 }
                 else
                 {
-                    isshowerr = g_isshowerr.ToUpper() == "TRUE" ? true : false;
+                    isshowerr = showDBErrSetting.ToUpper() == "TRUE";
                 }
             }
             catch

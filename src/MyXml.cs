@@ -167,11 +167,11 @@ namespace TELLEVAN.DataBase
         /// <returns>System.Xml.XmlDocument</returns>
         private XmlDocument GetXmlDocumentFromFile(string tempXmlFilePath)
         {
-            XmlDocument m_XmlDoc = new XmlDocument();
-            m_XmlDoc.XmlResolver = null;
-            m_XmlDoc.Load(tempXmlFilePath);
+            XmlDocument fileDoc = new XmlDocument();
+            fileDoc.XmlResolver = null;
+            fileDoc.Load(tempXmlFilePath);
 
-            return m_XmlDoc;
+            return fileDoc;
         }
 
         #region 获得Xml节点属性或文本现在只能读取已经存在的节点
